@@ -1,5 +1,6 @@
 # Builds the Windows API stand-ins, the program and its native bundle; `make test` runs the tests.
-STUBS = stubs/bin/libkernel32.so stubs/bin/libuser32.so
+STUBS = stubs/bin/libkernel32.so stubs/bin/libuser32.so \
+	$(addprefix stubs/bin/,$(addsuffix .exe,HydraDownloaderUI HydraCompanySetting fdpredeploy HydraDeployUI twCreateShortCut))
 EXE = src/bin/Release/net48/AldeTo.exe
 
 all: $(STUBS) bin/AldeTo
@@ -10,6 +11,10 @@ stubs/bin/lib%.so: stubs/%.c
 
 $(EXE): $(wildcard src/*.cs src/*.csproj)
 	dotnet build -c Release src/AldeTo.csproj
+
+stubs/bin/%.exe: stubs/hydratool.c
+	mkdir -p stubs/bin
+	cc -O2 -Wall -o $@ $<
 
 bin/AldeTo: $(EXE)
 	mkdir -p bin

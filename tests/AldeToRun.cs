@@ -11,20 +11,35 @@ using Xunit;
 namespace AldeTo.Tests
 {
     /// <summary>
-    /// a fresh APSTHOME and runs of the bundled program in it, started the way the README starts it
+    /// a fresh APSTHOME laid out as the README says, with the tool stand-ins and an empty tool
+    /// folder in FenteLix, and runs of the bundled program in it, started the way the README
+    /// starts it; Dispose ends the background downloader that a run leaves
     /// </summary>
-    class AldeToRun
+    class AldeToRun : IDisposable
     {
         public const string Config = "[config]\nwebserviceserver=http://127.0.0.1:8080/ws\ncompanyid=12\nsolutionid=3\nproductid=4\n";
         public static readonly string Root = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
         public const string FenteLix = "/usr/share/FenteLix";
+        public const string Tools = FenteLix + "/FDDownloadTools";
         public readonly string Home = Path.Combine(Path.GetTempPath(), "apst-" + Guid.NewGuid().ToString("N"));
 
         public AldeToRun(string config = Config)
         {
-            Directory.CreateDirectory(Home);
+            Directory.CreateDirectory(Path.Combine(Home, "hydra"));
             Directory.CreateDirectory(FenteLix);
+            if (Directory.Exists(Tools))
+                Directory.Delete(Tools, true);
             File.WriteAllText(Path.Combine(Home, "config.ini"), config);
+            foreach (string tool in new[] { "HydraDownloaderUI", "HydraCompanySetting", "fdpredeploy", "HydraDeployUI" })
+                File.Copy(Path.Combine(Root, "stubs/bin", tool + ".exe"), Path.Combine(Home, "hydra", tool + ".exe"));
+            File.Copy(Path.Combine(Root, "stubs/bin/twCreateShortCut.exe"), Path.Combine(Home, "twCreateShortCut.exe"));
+        }
+
+        public void Dispose()
+        {
+            foreach (Process proc in Process.GetProcessesByName("HydraDownloaderUI"))
+                proc.Kill();
+            Directory.Delete(Home, true);
         }
 
         static string FindRoot(string dir)
