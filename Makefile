@@ -21,6 +21,6 @@ bin/AldeTo: $(EXE)
 	mkbundle --simple $(EXE) -o $@ --machine-config /etc/mono/4.5/machine.config --no-config
 
 test: all
-	dotnet test tests/AldeTo.Tests.csproj
+	LD_LIBRARY_PATH=$(CURDIR)/stubs/bin dotnet test tests/AldeTo.Tests.csproj
 
 .PHONY: all test
