@@ -102,12 +102,10 @@ unsigned int GetPrivateProfileString(const char *section, const char *key, const
     long len = 0, count;
     const char *value = def ? def : "";
     struct spot s;
-    char *text = read_file(file, &len);
+    char *text;
     if (size <= 0)
-    {
-        free(text);
         return 0;
-    }
+    text = read_file(file, &len);
     count = strlen(value);
     if (text)
     {
