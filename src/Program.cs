@@ -694,11 +694,12 @@ namespace AldeTo
             catch (Exception e)
             {
                 // task fail
+                ret = 1;
                 logIt(string.Format("exception happen: {0}", e.ToString()));
             }
         // Every path, including the early exits through goto, ends here. errcode is written to
-        // tetherwing.ini with ret: 0 for success, 1 for a failed stage or missing settings, and 2
-        // when the mutex could not be created.
+        // tetherwing.ini with ret: 0 for success, 1 for a failed stage, an exception or missing
+        // settings, and 2 when the mutex could not be created.
         END:
             try
             {

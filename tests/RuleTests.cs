@@ -55,6 +55,18 @@ namespace AldeTo.Tests
         }
 
         [Fact]
+        public void ExceptionInTheJobFailsIt()
+        {
+            using (AldeToRun run = new AldeToRun())
+            {
+                Directory.Delete(Path.Combine(run.Home, "hydra"), true);
+                run.Start("PrepareEnv");
+                Assert.Contains("exception happen: System.IO.DirectoryNotFoundException", run.Log);
+                Assert.Equal("1", run.Result("errcode"));
+            }
+        }
+
+        [Fact]
         public void UpdateEnvDeployExit9FailsTheTask()
         {
             using (AldeToRun run = new AldeToRun())
