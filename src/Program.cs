@@ -229,19 +229,19 @@ namespace AldeTo
                 Process[] downUI = Process.GetProcessesByName("HydraDownloaderUI");
                 Process[] downSev = Process.GetProcessesByName("HydraDownloader");
                 Process[] deploy = Process.GetProcessesByName("hydraDeploy");
-                // Kill throws if a process has already exited; the outer catch then skips the
-                // remaining kills and the tray refresh.
+                // Kill throws if a process has already exited; that process is skipped and the
+                // remaining kills and the tray refresh still run.
                 foreach (Process proc in downUI)
                 {
-                    proc.Kill();
+                    try { proc.Kill(); } catch (Exception) { }
                 }
                 foreach (Process proc in downSev)
                 {
-                    proc.Kill();
+                    try { proc.Kill(); } catch (Exception) { }
                 }
                 foreach (Process proc in deploy)
                 {
-                    proc.Kill();
+                    try { proc.Kill(); } catch (Exception) { }
                 }
                 try
                 {
@@ -490,9 +490,17 @@ namespace AldeTo
 						}
 						catch (WaitHandleCannotBeOpenedException)
 						{
-							// Only reached when no mutex exists; this process now owns it and
-							// releases it at END.
-							g_mutex = new Mutex(true, "Global\\AldeTo_Mutex");
+							// Only reached when no mutex existed at OpenExisting. Another instance
+							// may create it first; this process goes on only if it created and so
+							// owns the mutex, and releases it at END.
+							bool createdNew;
+							g_mutex = new Mutex(true, "Global\\AldeTo_Mutex", out createdNew);
+							if (!createdNew)
+							{
+								g_mutex = null;
+								logIt("Only one instance of this application is allowed!");
+								goto END;
+							}
 						}
 						catch (Exception)
 						{
