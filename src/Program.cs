@@ -463,14 +463,14 @@ namespace AldeTo
                     nLen = win32API.GetPrivateProfileString("config", "companyid", "", strTemp, 512, System.IO.Path.Combine(apstEnv, "config.ini"));
                     string strCompanyID = new string(strTemp, 0, System.Convert.ToInt32(nLen));
                     nLen = win32API.GetPrivateProfileString("config", "solutionid", "", strTemp, 512, System.IO.Path.Combine(apstEnv, "config.ini"));
-                    string strSoluEnID = new string(strTemp, 0, System.Convert.ToInt32(nLen));
+                    string strSolutionID = new string(strTemp, 0, System.Convert.ToInt32(nLen));
                     nLen = win32API.GetPrivateProfileString("config", "productid", "", strTemp, 512, System.IO.Path.Combine(apstEnv, "config.ini"));
                     string strProductID = new string(strTemp, 0, System.Convert.ToInt32(nLen));
 
                     // All four settings are required; if any is empty, the run skips the mutex and
                     // all work but still writes errcode 1.
                     if (string.IsNullOrEmpty(strUrl) || string.IsNullOrEmpty(strCompanyID) ||
-                        string.IsNullOrEmpty(strSoluEnID) || string.IsNullOrEmpty(strProductID))
+                        string.IsNullOrEmpty(strSolutionID) || string.IsNullOrEmpty(strProductID))
                     {
                         ret = 1;
                         logIt("[ERROR] do not find webserviceserver or CompanyID or productid or solutionId ");
@@ -581,7 +581,7 @@ namespace AldeTo
                             // partial copy. Files that exist only in the target are kept.
                             ClearTargetBeforeCopyDirectory(Path.Combine(apstEnv, "hydra"), downloadPath);
                             Microsoft.VisualBasic.FileIO.FileSystem.CopyDirectory(Path.Combine(apstEnv, "hydra"), downloadPath, true);
-                            checkStatusJson(strCompanyID, strSoluEnID, strProductID);
+                            checkStatusJson(strCompanyID, strSolutionID, strProductID);
                             int errDL = -1;
                             // Each stage gets up to three attempts; a later stage runs only if the
                             // previous one ended with 0.
@@ -653,7 +653,7 @@ namespace AldeTo
                             // does not affect ret.
                             ClearTargetBeforeCopyDirectory(Path.Combine(apstEnv, "hydra"), downloadPath);
                             Microsoft.VisualBasic.FileIO.FileSystem.CopyDirectory(Path.Combine(apstEnv, "hydra"), downloadPath, true);
-                            checkStatusJson(strCompanyID, strSoluEnID, strProductID);
+                            checkStatusJson(strCompanyID, strSolutionID, strProductID);
                             runDownload(strUrl, 0, false);
 						}
 						else if (paramInfo.IsParameterTrue("StartDownLoad"))
@@ -662,7 +662,7 @@ namespace AldeTo
 							string downloadPath = System.IO.Path.Combine(tmpPath, "FDDownloadTools");
                             ClearTargetBeforeCopyDirectory(Path.Combine(apstEnv, "hydra"), downloadPath);
 							Microsoft.VisualBasic.FileIO.FileSystem.CopyDirectory(Path.Combine(apstEnv, "hydra"), downloadPath, true);
-                            checkStatusJson(strCompanyID, strSoluEnID, strProductID);
+                            checkStatusJson(strCompanyID, strSolutionID, strProductID);
                             runDownload(strUrl, 0, false);
                         }
 						else if (paramInfo.IsParameterTrue("UpdateEnv"))
@@ -674,20 +674,20 @@ namespace AldeTo
                             // The deploy key is cleared before the run, so if the deploy never
                             // returns, the previous run's code is not left in tetherwing.ini.
                             win32API.WritePrivateProfileString("AldeTo", "deploy", "", Path.Combine(apstEnv, "tetherwing.ini"));
-                            int ret1 = runDeploy(-1);
+                            int errDP = runDeploy(-1);
                             // Records the raw deploy exit code, including -1 when the deploy could
                             // not be started or waited for.
-                            win32API.WritePrivateProfileString("AldeTo", "deploy", string.Format("{0}",ret1), Path.Combine(apstEnv, "tetherwing.ini"));
+                            win32API.WritePrivateProfileString("AldeTo", "deploy", string.Format("{0}",errDP), Path.Combine(apstEnv, "tetherwing.ini"));
                             // Only exit codes 9, 21 and 10000 mark the task as failed. Any other
                             // nonzero deploy code leaves ret at 0, though the raw code is still
                             // written to tetherwing.ini.
-                            if (ret1 == 9 || ret1 == 21 || ret1 == 10000)
+                            if (errDP == 9 || errDP == 21 || errDP == 10000)
                             {
                                 ret = 1;
                             }
                             ClearTargetBeforeCopyDirectory(Path.Combine(apstEnv, "hydra"), downloadPath);
                             Microsoft.VisualBasic.FileIO.FileSystem.CopyDirectory(Path.Combine(apstEnv, "hydra"), downloadPath, true);
-                            checkStatusJson(strCompanyID, strSoluEnID, strProductID);
+                            checkStatusJson(strCompanyID, strSolutionID, strProductID);
                             runDownload(strUrl, 0, false);
                         }
                         else
