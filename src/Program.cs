@@ -61,10 +61,9 @@ namespace AldeTo
                     else
                     {
                         FileInfo fi = new FileInfo(fullPath);
-                        long fil = fi.Length;
                         // 50 * 1024 * 1024 = 52428800 bytes. A larger log is deleted, and the
                         // append below starts a new file.
-                        if (fil > 50 * 1024 * 1024)
+                        if (fi.Length > 50 * 1024 * 1024)
                         {
                             File.Delete(fullPath);
                         }
@@ -185,8 +184,7 @@ namespace AldeTo
             int errorCode = 0;
             try
             {
-                string preDeployTool = string.Empty;
-                preDeployTool = System.IO.Path.Combine(tmpPath, "FDDownloadTools\\fdpredeploy.exe");
+                string preDeployTool = System.IO.Path.Combine(tmpPath, "FDDownloadTools\\fdpredeploy.exe");
                 
                 if (!System.IO.File.Exists(preDeployTool))
                 {
@@ -533,8 +531,7 @@ namespace AldeTo
                             if (File.Exists(anotherPath))
                             {
                                 string param = string.Empty;
-                                int k = 0;
-                                for (k = 0; k < args.Length; k++)
+                                for (int k = 0; k < args.Length; k++)
                                 {
                                     // Arguments are rejoined with single spaces and no quoting,
                                     // then passed to the copy.
@@ -547,7 +544,7 @@ namespace AldeTo
                                 startInfo.WindowStyle = ProcessWindowStyle.Hidden;
                                 startInfo.CreateNoWindow = true;
                                 startInfo.WorkingDirectory = apstEnv;
-                                Process proc = System.Diagnostics.Process.Start(startInfo);
+                                System.Diagnostics.Process.Start(startInfo);
                             }
                             else
                             {
@@ -645,7 +642,7 @@ namespace AldeTo
                                 startInfo.WindowStyle = ProcessWindowStyle.Hidden;
                                 startInfo.CreateNoWindow = true;
                                 startInfo.WorkingDirectory = apstEnv;
-                                Process proc = System.Diagnostics.Process.Start(startInfo);
+                                System.Diagnostics.Process.Start(startInfo);
                             }
 
                             // After a successful deploy, the tool folder is refreshed again and a
