@@ -430,7 +430,7 @@ namespace AldeTo
         }
 
         /// <summary>
-        /// mian flow as process's syntax or no params when running it the first time
+        /// main flow as process's syntax or no params when running it the first time
         /// </summary>
         /// <param name="args"></param>
         /// <returns></returns>
@@ -442,7 +442,7 @@ namespace AldeTo
                 DateTime beginTime = System.DateTime.Now;
                 apstEnv = Environment.ExpandEnvironmentVariables("%APSTHOME%");
                 string version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
-                AldeTo.Program.logIt(string.Format("{0} --- start AldeTo task Version:{1}", beginTime, version));
+                logIt(string.Format("{0} --- start AldeTo task Version:{1}", beginTime, version));
                 if (string.IsNullOrEmpty(apstEnv))
                 {
                     ret = 1;
@@ -710,7 +710,7 @@ namespace AldeTo
             {
                 win32API.WritePrivateProfileString("AldeTo", "errcode", string.Format("{0}",ret), Path.Combine(apstEnv, "tetherwing.ini"));
                 DateTime endTime = System.DateTime.Now;
-                AldeTo.Program.logIt(string.Format("{0} --- end AldeTo task\r\n", endTime));
+                logIt(string.Format("{0} --- end AldeTo task\r\n", endTime));
                 if (null != g_mutex)
                 {
                     // ReleaseMutex must run on the thread that created the mutex; Main both
